@@ -1,5 +1,6 @@
 using System.Text.Json;
 using CommunityToolkit.Maui.Views;
+using WelriNix.Maui.Student.Pages.Exams;
 using WelriNix.Maui.Student.Services.Api;
 
 namespace WelriNix.Maui.Student.Pages;

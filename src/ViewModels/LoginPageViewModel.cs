@@ -1,0 +1,6 @@
+namespace WelriNix.Maui.Student.ViewModels;
+
+public class LoginPageViewModel
+{
+    public string Title { get; set; } = "Sign in";
+}
