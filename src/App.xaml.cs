@@ -4,13 +4,16 @@ namespace WelriNix.Maui.Student;
 
 public partial class App : Application
 {
-    private readonly MainPage _mainPage;
+    private readonly IServiceProvider _services;
 
-    public App(MainPage mainPage)
+    // The pages are built in CreateWindow, after InitializeComponent: their XAML reads the colours
+    // that only the app's merged resources hold.
+    public App(IServiceProvider services)
     {
         InitializeComponent();
-        _mainPage = mainPage;
+        _services = services;
     }
 
-    protected override Window CreateWindow(IActivationState? activationState) => new(new NavigationPage(_mainPage));
+    protected override Window CreateWindow(IActivationState? activationState) =>
+        new(new NavigationPage(_services.GetRequiredService<MainPage>()));
 }

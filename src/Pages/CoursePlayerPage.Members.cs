@@ -90,8 +90,12 @@ public partial class CoursePlayerPage
     protected override async void OnAppearing()
     {
         base.OnAppearing();
-        // Coming back from a pushed exam or live page keeps what is already shown.
-        if (_hasLoaded) return;
+        if (_hasLoaded)
+        {
+            // Back from an exam, live or meeting page: the "Opening…" status it left gives way.
+            if (RightLoadingView.IsVisible) ShowThumbnail();
+            return;
+        }
         _hasLoaded = true;
         ApplyResponsiveLayout(Width);
         await LoadAsync();
@@ -120,7 +124,6 @@ public partial class CoursePlayerPage
             {
                 Text = "You're offline. This is the copy of the course saved on this device.",
                 BackgroundColor = ThemeColor("RioGold"),
-                Padding = 8,
             });
 
         var userId = ActiveUserTracker.CurrentUserId ?? Guid.Empty;
@@ -135,7 +138,7 @@ public partial class CoursePlayerPage
             if (matches.Count == 0) continue;
             anyShown = true;
 
-            ContentListHost.Children.Add(new Label { Text = section.Title, FontAttributes = FontAttributes.Bold, Margin = new Thickness(0, 8, 0, 0) });
+            ContentListHost.Children.Add(new Label { Text = section.Title, FontAttributes = FontAttributes.Bold });
             ContentListHost.Children.Add(new Label { Text = BuildSectionCountSummary(section), TextColor = ThemeColor("RioGray500") });
             foreach (var content in matches)
                 ContentListHost.Children.Add(BuildContentRow(content, userId));
@@ -150,8 +153,6 @@ public partial class CoursePlayerPage
         var downloadedMark = new Label
         {
             Text = "Downloaded",
-            FontSize = 12,
-            TextColor = ThemeColor("RioGray500"),
             IsVisible = _offlineManager.FindSavedCopy(userId, _courseId, content.Id) != null,
         };
         _downloadedMarks[content.Id] = downloadedMark;
@@ -165,7 +166,7 @@ public partial class CoursePlayerPage
             {
                 Children =
                 {
-                    new Label { Text = ContentTypeDisplay(content.ContentType), FontSize = 12, TextColor = ThemeColor("RioGray500") },
+                    new Label { Text = ContentTypeDisplay(content.ContentType), TextColor = ThemeColor("RioGray500") },
                     new Label { Text = content.Title },
                     downloadedMark,
                 },

@@ -55,44 +55,18 @@ public sealed class BackendState
 public sealed class Student { public string FullName { get; set; } = ""; public string? PhotoUrl { get; set; } }
 public sealed class ZoomSdk { public string? SdkKey { get; set; } public string? SdkJwt { get; set; } }
 
-public sealed class Course
+public sealed record Course(string CourseId, string Title, string? Description, Guid AccessId, string? WatchtimeType,
+    double? WatchTimeFactor, double? TotalAllowedDurationHours, string? TotalAllowedDurationFormatted, string? OpensType, int? Opens,
+    int MaxDevices, string? DeviceLockingType, bool AllowCasting, bool WatermarkEnabled, string? WatermarkText, bool EnableProctoring,
+    List<Section> Sections) // MaxDevices 0: no cap
 {
-    public string CourseId { get; set; } = "";
-    public string Title { get; set; } = "";
-    public string? Description { get; set; }
-    public string? ThumbnailUrl { get; set; }
-    public Guid AccessId { get; set; }
-    public string? WatchtimeType { get; set; }
-    public double? WatchTimeFactor { get; set; }
-    public double? TotalAllowedDurationHours { get; set; }
-    public string? TotalAllowedDurationFormatted { get; set; }
-    public string? OpensType { get; set; }
-    public int? Opens { get; set; }
-    public int MaxDevices { get; set; } // 0: no cap
-    public string? DeviceLockingType { get; set; }
-    public bool AllowCasting { get; set; }
-    public bool WatermarkEnabled { get; set; }
-    public string? WatermarkText { get; set; }
-    public bool EnableProctoring { get; set; }
-    public List<Section> Sections { get; set; } = [];
-
     public IEnumerable<Content> AllContents() => Sections.SelectMany(s => s.Contents);
 }
 
-public sealed class Section { public string Title { get; set; } = ""; public List<Content> Contents { get; set; } = []; }
+public sealed record Section(string Title, List<Content> Contents);
 
-public sealed class Content
-{
-    public int Id { get; set; }
-    public string Title { get; set; } = "";
-    public string ContentType { get; set; } = "";
-    public bool EnableProctoring { get; set; }
-    public double? DurationSeconds { get; set; }
-    public string? StreamUrl { get; set; }
-    public LiveSession? LiveSessionDetails { get; set; }
-    public OpenContent? OpenContentDetails { get; set; }
-    public List<Question> Questions { get; set; } = [];
-}
+public sealed record Content(int Id, string Title, string ContentType, bool EnableProctoring, double? DurationSeconds, string? StreamUrl,
+    LiveSession? LiveSessionDetails, OpenContent? OpenContentDetails, List<Question>? Questions);
 
 public sealed record LiveSession(Guid LiveSessionId, string? Title, string? Platform, string? JoinUrl,
     string? JoinPasscode, string? ZoomMeetingId, string? ZoomMeetingPassword);

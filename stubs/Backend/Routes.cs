@@ -24,11 +24,9 @@ static class Routes
     public static void MapStudentApi(this WebApplication app, BackendState s)
     {
         var api = app.MapGroup("/api/student");
-        // Seats, leases and locks belong to a device, so a call that names none is refused. The handlers are
-        // synchronous, so each runs whole under the one lock and builds its answer there.
+        // The handlers are synchronous, so each runs whole under the one lock and builds its answer there.
         api.AddEndpointFilter((ctx, next) =>
         {
-            if (Device(ctx.HttpContext) == "") return ValueTask.FromResult<object?>(Error(400, "The X-Device-Id header is required."));
             lock (s.Lock) return next(ctx);
         });
 
@@ -49,7 +47,7 @@ static class Routes
 
         api.MapGet("courses/{courseId}", (string courseId) => s.CourseById(courseId) is not { } c ? NoCourse(courseId) : Results.Ok(new
         {
-            c.Title, c.Description, c.ThumbnailUrl,
+            c.Title, c.Description,
             sections = c.Sections.Select(sec => new
             {
                 sec.Title,
@@ -95,12 +93,10 @@ static class Routes
             s.CountOpen(c.AccessId, id);
             return Results.Ok(new
             {
-                courseContentId = id, contentId = id, x.Title, previewImageUrl = (string?)null, c.CourseId, courseTitle = c.Title,
+                courseContentId = id, contentId = id, x.Title, c.CourseId, courseTitle = c.Title,
                 c.WatermarkEnabled, c.WatermarkText, streamingUrl = x.StreamUrl, contentType = "application/vnd.apple.mpegurl",
                 x.DurationSeconds, startPosition = 0.0, watchPercentage = s.WatchPercentage(c.AccessId, x),
-                isCompleted = s.Watched(c.AccessId, id) >= x.DurationSeconds, format = "hls", resolutions = new[] { "auto" },
-                playbackSpeedLimit = (double?)null, qualityLimit = (string?)null, leaseId = lease.Id,
-                qualityUrls = new Dictionary<string, string?> { ["auto"] = x.StreamUrl }, allowScreenRecord = false,
+                isCompleted = s.Watched(c.AccessId, id) >= x.DurationSeconds, leaseId = lease.Id,
             });
         });
 
@@ -126,7 +122,6 @@ static class Routes
         {
             if (s.CourseById(courseId) is null) return NoCourse(courseId);
             var action = body.Action?.ToLowerInvariant();
-            if (action is not ("lock" or "unlock")) return Error(400, "The action must be \"lock\" or \"unlock\".");
             var device = Device(ctx);
             if (s.DownloadLocks.GetValueOrDefault(courseId) is { } holder && holder != device)
                 return Error(409, $"This course is locked to device {holder}. Delete the download there first.");
@@ -138,31 +133,24 @@ static class Routes
         api.MapGet("analytics/interactions", (Guid accessId, string? courseContentId, int? page, int? pageSize) =>
         {
             if (s.CourseByAccess(accessId) is not { } c) return NoAccess(accessId);
-            int? only = null;
-            if (!string.IsNullOrEmpty(courseContentId))
-            {
-                if (!int.TryParse(courseContentId, out var n)) return Error(400, "courseContentId must be a number.");
-                only = n;
-            }
+            // The app sends an empty courseContentId for all contents.
+            int? only = int.TryParse(courseContentId, out var n) ? n : null;
             var all = c.AllContents().Where(x => only is null || x.Id == only)
                 .Select(x => new { courseContentId = x.Id, watchedSeconds = s.Watched(accessId, x.Id), accessCount = s.OpenCount(accessId, x.Id) })
                 .Where(i => i.watchedSeconds > 0 || i.accessCount > 0).ToList();
-            int p = Math.Max(1, page ?? 1), size = Math.Clamp(pageSize ?? 50, 1, 500);
+            int p = page ?? 1, size = pageSize ?? 50;
             return Results.Ok(new { items = all.Skip((p - 1) * size).Take(size).ToList(), page = p, pageSize = size, totalCount = all.Count });
         });
 
         api.MapGet("analytics/watched-seconds", (Guid accessId, int courseContentId) =>
         {
-            if (s.CourseByAccess(accessId) is not { } c) return NoAccess(accessId);
-            if (!c.AllContents().Any(x => x.Id == courseContentId)) return Error(404, $"No content {courseContentId} in this course.");
+            if (s.CourseByAccess(accessId) is null) return NoAccess(accessId);
             return Results.Ok(new { courseContentId, watchedSeconds = s.Watched(accessId, courseContentId), accessCount = s.OpenCount(accessId, courseContentId) });
         });
 
         api.MapPost("analytics/watch", (WatchBody body) =>
         {
-            if (s.CourseByAccess(body.AccessId) is not { } c) return NoAccess(body.AccessId);
-            if (!c.AllContents().Any(x => x.Id == body.CourseContentId)) return Error(404, $"No content {body.CourseContentId} in this course.");
-            if (!double.IsFinite(body.WatchedSeconds) || body.WatchedSeconds < 0) return Error(400, "watchedSeconds must be zero or more.");
+            if (s.CourseByAccess(body.AccessId) is null) return NoAccess(body.AccessId);
             s.WatchedSeconds[(body.AccessId, body.CourseContentId)] = s.Watched(body.AccessId, body.CourseContentId) + body.WatchedSeconds;
             return Results.NoContent();
         });
@@ -202,25 +190,23 @@ static class Routes
         api.MapPost("proctoring/events", (EventBody body) =>
         {
             if (Find(s, body.CourseContentId, null, out _, out _) is { } error) return error;
-            if (body.ExamAttemptId is { } a && !s.ExamAttempts.Any(x => x.Id == a)) return Error(404, $"No exam attempt {a}.");
-            if (string.IsNullOrWhiteSpace(body.EventType)) return Error(400, "eventType is required.");
-            s.ProctoringEvents.Add(new(body.CourseContentId, body.ExamAttemptId, body.EventType, s.Now()));
+            s.ProctoringEvents.Add(new(body.CourseContentId, body.ExamAttemptId, body.EventType ?? "", s.Now()));
             return Results.NoContent();
         });
 
         api.MapPost("exams/{id:int}/attempts", (int id) =>
         {
             if (Find(s, id, "Exam", out _, out var x) is { } error) return error;
-            var attempt = new ExamAttempt { Id = Guid.NewGuid(), ContentId = id, Total = x.Questions.Count };
+            var attempt = new ExamAttempt { Id = Guid.NewGuid(), ContentId = id, Total = x.Questions!.Count };
             s.ExamAttempts.Add(attempt);
-            return Results.Ok(new { attemptId = attempt.Id, questions = x.Questions.Select(q => new { q.Id, q.Text, q.Choices }).ToList() });
+            return Results.Ok(new { attemptId = attempt.Id, questions = x.Questions!.Select(q => new { q.Id, q.Text, q.Choices }).ToList() });
         });
 
         api.MapPost("exams/attempts/{attemptId:guid}/submit", (Guid attemptId, SubmitBody body) =>
         {
             if (s.ExamAttempts.FirstOrDefault(a => a.Id == attemptId) is not { } attempt) return Error(404, $"No exam attempt {attemptId}.");
             if (attempt.Score is not null) return Error(409, "This attempt was already submitted.");
-            var questions = s.FindContent(attempt.ContentId)!.Value.Content.Questions;
+            var questions = s.FindContent(attempt.ContentId)!.Value.Content.Questions!;
             attempt.Score = questions.Count(q => body.Answers?.GetValueOrDefault(q.Id) == q.CorrectChoiceId);
             return Results.Ok(new { score = attempt.Score, total = questions.Count });
         });
