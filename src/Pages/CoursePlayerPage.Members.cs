@@ -444,7 +444,9 @@ public partial class CoursePlayerPage
     {
         _isVideoFullscreen = fullscreen;
         _fullscreenDrawerOpen = false;
+        // In fullscreen the contents open as a drawer from their own button, not the bar's toggle.
         NavigationPage.SetHasNavigationBar(this, !fullscreen);
+        TopBar.IsVisible = !fullscreen;
         ApplyResponsiveLayout(_lastWidth);
     }
 
