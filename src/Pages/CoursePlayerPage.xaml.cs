@@ -94,11 +94,19 @@ public partial class CoursePlayerPage : ContentPage
     {
         try
         {
-            var (success, _, result) = await _analyticsApi.GetMyInteractionsAsync(_accessId, null, 1, 50);
-            if (!success) return;
+            // Pages of 50 are read until a short one, so interactions past the first page count too.
+            List<InteractionDto>? items = null;
+            for (var page = 1; ; page++)
+            {
+                var (success, _, result) = await _analyticsApi.GetMyInteractionsAsync(_accessId, null, page, 50);
+                if (!success) return;
+                if (result?.Items is not { } pageItems) break;
+                (items ??= new()).AddRange(pageItems);
+                if (pageItems.Count < 50) break;
+            }
 
             // _pastInteractions is read by the content_watched lookups.
-            _pastInteractions = result?.Items;
+            _pastInteractions = items;
             // A successful response with no items clears _pastInteractions to null, so the lookups
             // go back to reporting "not loaded".
             if (_pastInteractions == null) return;

@@ -1,3 +1,4 @@
+using WelriNix.Maui.Student.Backend;
 using WelriNix.Maui.Student.PhoneHost;
 using Xunit;
 
@@ -228,6 +229,7 @@ public class StudentAppTests
     [Theory]
     [InlineData("watch time over", LawVideo, "Watch time used up")]
     [InlineData("opens over", LawVideo, "Opens used up")]
+    [InlineData("opens over past fifty interactions", LawVideo, "Opens used up")]
     [InlineData("no connection", LawVideo, "No internet connection")]
     [InlineData("seats full", LawVideo, "(1 of 1 devices in use)")]
     [InlineData("no photo", "Foundations Quiz", "This content requires proctoring")]
@@ -240,7 +242,14 @@ public class StudentAppTests
         lock (state.Lock)
         {
             if (gate == "watch time over") state.WatchedSeconds[(LawAccess, 102)] = 10 * 3600;
-            if (gate == "opens over") state.Opens[(LawAccess, 101)] = 3;
+            if (gate.StartsWith("opens over")) state.Opens[(LawAccess, 101)] = 3;
+            if (gate == "opens over past fifty interactions")
+            {
+                // Fifty opened contents ahead of the video put its interaction on the second page.
+                var warmUps = Enumerable.Range(901, 50).Select(id => new Content(id, $"Warm-up {id}", "Video", false, 60, null, null, null, null)).ToList();
+                state.Courses[0].Sections.Insert(0, new("Warm-ups", warmUps));
+                foreach (var content in warmUps) state.Opens[(LawAccess, content.Id)] = 1;
+            }
             if (gate == "seats full") state.Bound(LawAccess).Add("other-phone");
             if (gate == "no photo") state.Student.PhotoUrl = null;
             if (gate == "allowance used") state.WatchedSeconds[(LawAccess, 101)] = 1200;
