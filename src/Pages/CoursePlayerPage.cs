@@ -90,7 +90,7 @@ public partial class CoursePlayerPage : Microsoft.Maui.Controls.ContentPage
                 if (_activeLeaseId is null)
                 {
                     ShowRightStatus("Checking device status…");
-                    var (seatReached, __, seatStatus) =
+                    var (seatReached, _, seatStatus) =
                         await _leaseService.GetLeaseStatusAsync(_accessId);
                     if (seatReached && seatStatus is not null)
                     {
@@ -121,7 +121,7 @@ public partial class CoursePlayerPage : Microsoft.Maui.Controls.ContentPage
             if (content.EnableProctoring)
             {
                 ShowRightStatus("Checking proctoring requirements…");
-                var (idOk, ___, identity) = await _proctoringApi.GetProctoringIdentityAsync();
+                var (idOk, _, identity) = await _proctoringApi.GetProctoringIdentityAsync();
                 // Without an identity photo there is nothing to verify against, so the student is
                 // sent to security settings and the page is popped.
                 if (!idOk || string.IsNullOrWhiteSpace(identity?.PhotoUrl))
