@@ -1,11 +1,17 @@
 using System.Text.Json;
+using CommunityToolkit.Maui.Alerts;
+using CommunityToolkit.Maui.Core;
 using CommunityToolkit.Maui.Views;
 using WelriNix.Maui.Student.Pages.Exams;
+using WelriNix.Maui.Student.Pages.Sections;
 using WelriNix.Maui.Student.Services.Api;
+using WelriNix.Maui.Student.Services.Offline;
+using WelriNix.Maui.Student.Services.Vision;
+using WelriNix.Maui.Student.Services.Zoom;
 
 namespace WelriNix.Maui.Student.Pages;
 
-public partial class CoursePlayerPage : Microsoft.Maui.Controls.ContentPage
+public partial class CoursePlayerPage : ContentPage
 {
     /// <summary>
     /// Opens one tapped lesson: local copy first, then watch-time, open-count, download-lock,
@@ -13,7 +19,7 @@ public partial class CoursePlayerPage : Microsoft.Maui.Controls.ContentPage
     /// path must clear _isOpeningContent, or later taps are ignored for the rest of the page's
     /// life.
     /// </summary>
-    private async Task OnContentTappedAsync(StudentCourseContentDto content, Microsoft.Maui.Controls.Border row)
+    private async Task OnContentTappedAsync(StudentCourseContentDto content, Border row)
     {
         // Re-entrancy guard: a second tap while the first is still awaiting is dropped rather than
         // queued, so two players are never built at once.
@@ -197,8 +203,8 @@ public partial class CoursePlayerPage : Microsoft.Maui.Controls.ContentPage
                     // A failed fetch leaves the value null, so the fallbacks below take over.
                     accurateWatchedSecondsForContent = watchedSec;
                     // Keep the local cache floored at the latest backend value.
-                    WelriNix.Maui.Student.Services.Offline.ContentWatchedSecondsCache.SeedIfHigherAsync(
-                        WelriNix.Maui.Student.Services.Api.ActiveUserTracker.CurrentUserId ?? Guid.Empty,
+                    ContentWatchedSecondsCache.SeedIfHigherAsync(
+                        ActiveUserTracker.CurrentUserId ?? Guid.Empty,
                         content.Id, watchedSec.GetValueOrDefault());
                 }
             }
@@ -227,14 +233,14 @@ public partial class CoursePlayerPage : Microsoft.Maui.Controls.ContentPage
 
             // Casting policy: refuse to play while a second screen is live
             // and casting isn't allowed for this course.
-            if (!_allowCasting && WelriNix.Maui.Student.Services.Vision.SecondScreenDetection.IsSecondScreenActive())
+            if (!_allowCasting && SecondScreenDetection.IsSecondScreenActive())
             {
                 ShowRightError("This content can't be played while an extended or mirrored screen is connected. Disconnect the second display to continue.");
                 return;
             }
 
             // OS screen sharing blocks all content.
-            if (WelriNix.Maui.Student.Services.Vision.ScreenShareDetection.IsScreenSharingActive())
+            if (ScreenShareDetection.IsScreenSharingActive())
             {
                 ShowRightError("This content can't be played while screen sharing is active. Stop sharing your screen to continue.");
                 return;
@@ -265,7 +271,7 @@ public partial class CoursePlayerPage : Microsoft.Maui.Controls.ContentPage
 
                 ShowRightStatus("Downloading document…");
                 var (pdfResult, pdfError) = await _offlineManager.DownloadAsync(
-                    WelriNix.Maui.Student.Services.Api.ActiveUserTracker.CurrentUserId ?? Guid.Empty,
+                    ActiveUserTracker.CurrentUserId ?? Guid.Empty,
                     content.Id,
                     content.ContentType ?? "pdf",
                     _courseId,
@@ -277,8 +283,8 @@ public partial class CoursePlayerPage : Microsoft.Maui.Controls.ContentPage
                         // download manager's wording exactly.
                         if (progressText.StartsWith("Waiting for the current download", StringComparison.Ordinal))
                         {
-                            CommunityToolkit.Maui.Alerts.Toast
-                                .Make(progressText, CommunityToolkit.Maui.Core.ToastDuration.Short, textSize: 14)
+                            Toast
+                                .Make(progressText, ToastDuration.Short, textSize: 14)
                                 .Show();
                             return;
                         }
@@ -337,7 +343,7 @@ public partial class CoursePlayerPage : Microsoft.Maui.Controls.ContentPage
                 // The current player is stopped and its analytics flushed before the new view
                 // replaces it.
                 StopAndClearActivePlayer();
-                var videoView = new WelriNix.Maui.Student.Pages.Sections.VideoPlayerView(
+                var videoView = new VideoPlayerView(
                     contentPlayback,
                     ShowThumbnail,
                     _courseId,
@@ -377,7 +383,7 @@ public partial class CoursePlayerPage : Microsoft.Maui.Controls.ContentPage
 
                 ShowMediaHost(PlayerHost);
                 StopAndClearActivePlayer();
-                var audioView = new WelriNix.Maui.Student.Pages.Sections.VideoPlayerView(
+                var audioView = new VideoPlayerView(
                     contentPlayback,
                     ShowThumbnail,
                     _courseId,
@@ -414,23 +420,23 @@ public partial class CoursePlayerPage : Microsoft.Maui.Controls.ContentPage
                 {
                     // Display and screen-share checks run only for in-app Zoom joins; other
                     // platforms skip them.
-                    var displayReason = WelriNix.Maui.Student.Services.Vision.DisplayConfigurationCheck
+                    var displayReason = DisplayConfigurationCheck
                         .GetDisplayRestrictionReason(_allowCasting);
                     if (displayReason is not null)
                     {
                         ShowRightError(displayReason);
                         return;
                     }
-                    if (WelriNix.Maui.Student.Services.Vision.ScreenShareDetection.IsScreenSharingActive())
+                    if (ScreenShareDetection.IsScreenSharingActive())
                     {
                         ShowRightError("This live session can't be joined while screen sharing is active.");
                         return;
                     }
                     try
                     {
-                        var zoom = Microsoft.Maui.IPlatformApplication.Current?.Services?
-                            .GetService(typeof(WelriNix.Maui.Student.Services.Zoom.IZoomService))
-                            as WelriNix.Maui.Student.Services.Zoom.IZoomService;
+                        var zoom = IPlatformApplication.Current?.Services?
+                            .GetService(typeof(IZoomService))
+                            as IZoomService;
                         // An explicit meeting ID wins; otherwise one is taken from the join URL.
                         var meetingNumber = !string.IsNullOrWhiteSpace(live.ZoomMeetingId)
                             ? live.ZoomMeetingId
@@ -442,8 +448,8 @@ public partial class CoursePlayerPage : Microsoft.Maui.Controls.ContentPage
                         // the code falls through to the YouTube check and the browser.
                         if (zoom is not null && string.IsNullOrWhiteSpace(meetingNumber))
                         {
-                            ShowRightError(WelriNix.Maui.Student.Services.Zoom.ZoomResult.DescribeFor(
-                                WelriNix.Maui.Student.Services.Zoom.ZoomJoinOutcome.MissingMeetingNumber));
+                            ShowRightError(ZoomResult.DescribeFor(
+                                ZoomJoinOutcome.MissingMeetingNumber));
                             return;
                         }
                         if (zoom is not null && !string.IsNullOrWhiteSpace(meetingNumber))
@@ -451,15 +457,15 @@ public partial class CoursePlayerPage : Microsoft.Maui.Controls.ContentPage
                             ShowRightStatus("Joining the live session…");
                             // Fetch the join data and SDK credentials from the
                             // backend just in time.
-                            var joinSvc = new WelriNix.Maui.Student.Services.Api.LiveSessionApiService();
+                            var joinSvc = new LiveSessionApiService();
                             var join = await joinSvc.ZoomJoinAsync(live.LiveSessionId);
-                            var creds = await WelriNix.Maui.Student.Services.Zoom.ZoomCredentials
+                            var creds = await ZoomCredentials
                                 .ResolveAsync(join?.SdkKey, join?.SdkJwt);
                             // Missing SDK credentials end the attempt without a browser fallback.
                             if (!creds.HasValue)
                             {
-                                ShowRightError(WelriNix.Maui.Student.Services.Zoom.ZoomResult.DescribeFor(
-                                    WelriNix.Maui.Student.Services.Zoom.ZoomJoinOutcome.MissingCredentials));
+                                ShowRightError(ZoomResult.DescribeFor(
+                                    ZoomJoinOutcome.MissingCredentials));
                                 return;
                             }
                             var (sdkKey, sdkSecret) = creds.Value;
@@ -467,14 +473,14 @@ public partial class CoursePlayerPage : Microsoft.Maui.Controls.ContentPage
                             var initRes = await zoom.InitAsync(sdkKey, sdkSecret);
                             if (!initRes.Success)
                             {
-                                ShowRightError(initRes.Message ?? WelriNix.Maui.Student.Services.Zoom.ZoomResult.DescribeFor(initRes.Outcome));
+                                ShowRightError(initRes.Message ?? ZoomResult.DescribeFor(initRes.Outcome));
                                 return;
                             }
 
                             // Report the leave once when the meeting ends.
                             // Fire-and-forget.
                             Guid zoomSessionId = live.LiveSessionId;
-                            var zoomLeaveApi = new WelriNix.Maui.Student.Services.Api.LiveSessionApiService();
+                            var zoomLeaveApi = new LiveSessionApiService();
                             // The flag and the unsubscribe together make the leave report fire at
                             // most once, even if the event is raised again.
                             bool zoomLeaveFired = false;
@@ -494,7 +500,7 @@ public partial class CoursePlayerPage : Microsoft.Maui.Controls.ContentPage
 
                             // The display name shown inside the Zoom meeting comes
                             // from the cached login profile.
-                            var authUser = await WelriNix.Maui.Student.Services.Offline.AuthUserCache.LoadAsync();
+                            var authUser = await AuthUserCache.LoadAsync();
                             var displayName = string.IsNullOrWhiteSpace(authUser?.FullName)
                                 ? "Student"
                                 : authUser!.FullName!.Trim();
@@ -506,7 +512,7 @@ public partial class CoursePlayerPage : Microsoft.Maui.Controls.ContentPage
                                 // A failed join removes the handler, so no leave is reported for a
                                 // meeting that was never entered.
                                 zoom.MeetingEnded -= onZoomEnded!;
-                                ShowRightError(joinRes.Message ?? WelriNix.Maui.Student.Services.Zoom.ZoomResult.DescribeFor(joinRes.Outcome));
+                                ShowRightError(joinRes.Message ?? ZoomResult.DescribeFor(joinRes.Outcome));
                             }
                             return;
                         }
@@ -529,7 +535,7 @@ public partial class CoursePlayerPage : Microsoft.Maui.Controls.ContentPage
                     {
                         try
                         {
-                            var watermark = await WelriNix.Maui.Student.Services.Api.WatermarkResolver
+                            var watermark = await WatermarkResolver
                                 .ResolveAsync(_watermarkEnabled, _watermarkToken);
                             await Navigation.PushAsync(new LiveWebPlayerPage(
                                 live?.LiveSessionId ?? Guid.Empty, videoId,
@@ -596,13 +602,13 @@ public partial class CoursePlayerPage : Microsoft.Maui.Controls.ContentPage
                     // The configured URL is turned into a preview URL before loading.
                     var previewUrl = ConvertToGoogleDrivePreviewUrl(url);
                     // Screen capture protection is switched on before the document is shown.
-                    WelriNix.Maui.Student.Services.Vision.ScreenCaptureProtection.Enable(this);
-                    var openPdfWebView = new Microsoft.Maui.Controls.WebView
+                    ScreenCaptureProtection.Enable(this);
+                    var openPdfWebView = new WebView
                     {
-                        Source = new Microsoft.Maui.Controls.UrlWebViewSource { Url = previewUrl },
-                        HorizontalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill,
-                        VerticalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill,
-                        BackgroundColor = Microsoft.Maui.Graphics.Colors.Black,
+                        Source = new UrlWebViewSource { Url = previewUrl },
+                        HorizontalOptions = LayoutOptions.Fill,
+                        VerticalOptions = LayoutOptions.Fill,
+                        BackgroundColor = Colors.Black,
                     };
                     // Navigations whose URL holds any of these fragments are cancelled, so the
                     // viewer can't move to download or sign-in pages.
@@ -655,7 +661,7 @@ public partial class CoursePlayerPage : Microsoft.Maui.Controls.ContentPage
                 {
                     try
                     {
-                        var wm = await WelriNix.Maui.Student.Services.Api.WatermarkResolver.ResolveAsync(_watermarkEnabled, _watermarkToken);
+                        var wm = await WatermarkResolver.ResolveAsync(_watermarkEnabled, _watermarkToken);
                         await Navigation.PushAsync(new LiveWebPlayerPage(
                             Guid.Empty, youtubeId, content.Title ?? oc.Name ?? "Video",
                             url, _allowCasting, wm));
@@ -693,11 +699,11 @@ public partial class CoursePlayerPage : Microsoft.Maui.Controls.ContentPage
     /// Builds the player DTO from a VOD lease response. IDs and title prefer the VOD values and
     /// fall back to the playlist item; missing watermark and completion flags become false.
     /// </summary>
-    private static WelriNix.Maui.Student.Services.Api.ContentPlaybackDto MapVodToContentPlayback(
-        WelriNix.Maui.Student.Services.Api.VodUrlsDto vod,
-        WelriNix.Maui.Student.Services.Api.PlaylistContentDto playlistItem)
+    private static ContentPlaybackDto MapVodToContentPlayback(
+        VodUrlsDto vod,
+        PlaylistContentDto playlistItem)
     {
-        return new WelriNix.Maui.Student.Services.Api.ContentPlaybackDto
+        return new ContentPlaybackDto
         {
             MediaType = "Video",
             CourseContentId = vod.CourseContentId ?? playlistItem.CourseContentId,
@@ -730,7 +736,7 @@ public partial class CoursePlayerPage : Microsoft.Maui.Controls.ContentPage
     /// Shows only the given host and hides the thumbnail, loading, error and device-blocked views,
     /// so just one right-hand panel is visible at a time.
     /// </summary>
-    private void ShowMediaHost(Microsoft.Maui.Controls.ContentView host)
+    private void ShowMediaHost(ContentView host)
     {
         ThumbnailView.IsVisible = false;
         RightLoadingView.IsVisible = false;
@@ -747,7 +753,7 @@ public partial class CoursePlayerPage : Microsoft.Maui.Controls.ContentPage
     /// </summary>
     private void StopAndClearActivePlayer()
     {
-        if (PlayerHost.Content is WelriNix.Maui.Student.Pages.Sections.VideoPlayerView currentPlayer)
+        if (PlayerHost.Content is VideoPlayerView currentPlayer)
         {
             currentPlayer.StopPlayback();
             currentPlayer.FlushAnalyticsOnTeardown();

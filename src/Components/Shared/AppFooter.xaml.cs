@@ -50,7 +50,7 @@ public partial class AppFooter : ContentView
     {
         try
         {
-            await Microsoft.Maui.ApplicationModel.Launcher.OpenAsync(new Uri(url));
+            await Launcher.OpenAsync(new Uri(url));
         }
         catch
         {
