@@ -29,7 +29,7 @@ public partial class CoursePlayerPage
     private int? _opens;
     private int? _accessCount;
     private bool _watermarkEnabled;
-    private string? _watermarkToken;
+    private string? _watermarkText;
     // Seconds this device knows were watched across the course, from the local caches.
     private double _localCourseWatchedSeconds;
 
@@ -84,7 +84,7 @@ public partial class CoursePlayerPage
         _opens = course.Opens;
         _accessCount = course.AccessCount;
         _watermarkEnabled = course.WatermarkEnabled;
-        _watermarkToken = course.WatermarkText;
+        _watermarkText = course.WatermarkText;
     }
 
     protected override async void OnAppearing()
@@ -398,7 +398,7 @@ public partial class CoursePlayerPage
             return true;
         }
 
-        var watermark = await WatermarkResolver.ResolveAsync(_watermarkEnabled, _watermarkToken);
+        var watermark = await WatermarkResolver.ResolveAsync(_watermarkEnabled, _watermarkText);
         var playback = new ContentPlaybackDto
         {
             MediaType = ContentTypeDisplay(content.ContentType),

@@ -291,7 +291,7 @@ public partial class CoursePlayerPage : ContentPage
                         ShowRightStatus(progressText);
                     }),
                     watermarkEnabled: _watermarkEnabled,
-                    watermarkToken: _watermarkToken);
+                    watermarkText: _watermarkText);
                 if (!pdfResult)
                 {
                     await HandleContentLoadFailureAsync(pdfError ?? "Couldn't download this document.");
@@ -333,7 +333,7 @@ public partial class CoursePlayerPage : ContentPage
                 }
                 var contentPlayback = MapVodToContentPlayback(vodResult.Vod, playlistItem);
 
-                var watermark = await WatermarkResolver.ResolveAsync(_watermarkEnabled, _watermarkToken);
+                var watermark = await WatermarkResolver.ResolveAsync(_watermarkEnabled, _watermarkText);
                 // Watermark state comes from the resolver, not the server DTO; a blank result
                 // turns the watermark off.
                 contentPlayback.WatermarkEnabled = !string.IsNullOrWhiteSpace(watermark);
@@ -377,7 +377,7 @@ public partial class CoursePlayerPage : ContentPage
                     return;
                 }
 
-                var watermark = await WatermarkResolver.ResolveAsync(_watermarkEnabled, _watermarkToken);
+                var watermark = await WatermarkResolver.ResolveAsync(_watermarkEnabled, _watermarkText);
                 contentPlayback.WatermarkEnabled = !string.IsNullOrWhiteSpace(watermark);
                 contentPlayback.WatermarkText = watermark;
 
@@ -536,7 +536,7 @@ public partial class CoursePlayerPage : ContentPage
                         try
                         {
                             var watermark = await WatermarkResolver
-                                .ResolveAsync(_watermarkEnabled, _watermarkToken);
+                                .ResolveAsync(_watermarkEnabled, _watermarkText);
                             await Navigation.PushAsync(new LiveWebPlayerPage(
                                 live?.LiveSessionId ?? Guid.Empty, videoId,
                                 content.Title ?? live?.Title ?? "Live session",
@@ -661,7 +661,7 @@ public partial class CoursePlayerPage : ContentPage
                 {
                     try
                     {
-                        var wm = await WatermarkResolver.ResolveAsync(_watermarkEnabled, _watermarkToken);
+                        var wm = await WatermarkResolver.ResolveAsync(_watermarkEnabled, _watermarkText);
                         await Navigation.PushAsync(new LiveWebPlayerPage(
                             Guid.Empty, youtubeId, content.Title ?? oc.Name ?? "Video",
                             url, _allowCasting, wm));

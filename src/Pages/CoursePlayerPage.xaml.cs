@@ -45,7 +45,7 @@ public partial class CoursePlayerPage : ContentPage
             // Re-apply the live overlay too — the student may have toggled their
             // watermark preference in the Courses tab while this page was open and
             // we don't want them to have to close this one to see their new setting.
-            _watermarkToken = fresh.WatermarkText;
+            _watermarkText = fresh.WatermarkText;
 
             // Pull fresh per-content watched seconds for this access and seed
             // the local offline caches, then refresh the local watched state.

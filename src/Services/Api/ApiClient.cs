@@ -84,10 +84,10 @@ public static class ActiveUserTracker
 public static class WatermarkResolver
 {
     // Null when the watermark is off; the student's own text when set, else their name.
-    public static async Task<string?> ResolveAsync(bool enabled, string? token)
+    public static async Task<string?> ResolveAsync(bool enabled, string? text)
     {
         if (!enabled) return null;
-        if (!string.IsNullOrWhiteSpace(token)) return token;
+        if (!string.IsNullOrWhiteSpace(text)) return text;
         var user = await Offline.AuthUserCache.LoadAsync();
         return string.IsNullOrWhiteSpace(user?.FullName) ? null : user.FullName.Trim();
     }

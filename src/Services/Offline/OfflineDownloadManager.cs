@@ -18,7 +18,7 @@ public class OfflineDownloadManager
         Directory.EnumerateFiles(FolderFor(userId, courseId), $"{courseContentId}.*").FirstOrDefault();
 
     public async Task<(bool, string?)> DownloadAsync(Guid userId, int courseContentId, string contentType, string courseId,
-        string title, Action<string> progress, bool watermarkEnabled, string? watermarkToken)
+        string title, Action<string> progress, bool watermarkEnabled, string? watermarkText)
     {
         if (!await OneAtATime.WaitAsync(0))
         {
@@ -28,7 +28,7 @@ public class OfflineDownloadManager
         try
         {
             progress($"Downloading {title}…");
-            var watermark = await WatermarkResolver.ResolveAsync(watermarkEnabled, watermarkToken);
+            var watermark = await WatermarkResolver.ResolveAsync(watermarkEnabled, watermarkText);
             var (ok, message, bytes) = await _drmApi.DownloadContentAsync(courseContentId, watermark);
             if (!ok || bytes is null) return (false, message);
             var path = Path.Combine(FolderFor(userId, courseId), $"{courseContentId}.{contentType.Trim().ToLowerInvariant()}");
